@@ -44,17 +44,17 @@ namespace ClipboardFocus
         Stopped
     }
 
-    internal enum DeliveryState
+    internal enum UnicodeSendResult
     {
         NotSent,
         Complete,
         Uncertain
     }
 
-    internal enum CompletionState
+    internal enum ClipboardState
     {
         Empty,
-        Complete
+        Captured
     }
 
     internal enum SelectionProbeResult
@@ -72,7 +72,7 @@ namespace ClipboardFocus
         Failed
     }
 
-    internal enum TargetKind
+    internal enum FocusState
     {
         OriginalField,
         Popup,

@@ -53,7 +53,7 @@ internal sealed class MyMemoryTranslator : ITranslationProvider
         // The target is lowercased because it becomes part of the langpair value sent to the
         // service, and the same string is used for the source lookup and for logging.
         var resolvedTarget = LanguageDirectionResolver.ResolveTargetLanguage(text, targetLanguage, _autoReverseRuEn).ToLowerInvariant();
-        var source = LanguageDirectionResolver.ResolveSourceLanguage(text, resolvedTarget);
+        var source = LanguageDirectionResolver.ResolveMyMemoryLanguage(text, resolvedTarget);
         var chunks = CreateChunks(text, MaxQueryBytes);
         // The check runs before any request, so oversized text never spends quota on a partial
         // translation.
@@ -77,11 +77,11 @@ internal sealed class MyMemoryTranslator : ITranslationProvider
 
             var translated = await TranslateChunkAsync(chunk, source, resolvedTarget, cancellationToken);
             result.SetPart(index, chunk, translated);
-            LanguageDirectionResolver.LogCompletedChunk(chunk, translated, resolvedTarget, source, Name, index, chunks.Count);
+            LanguageDirectionResolver.ValidateChunk(chunk, translated, resolvedTarget, source, Name, index, chunks.Count);
         }
 
         var finalText = result.Join();
-        LanguageDirectionResolver.LogSuccess(text, finalText, resolvedTarget, source, Name);
+        LanguageDirectionResolver.ValidateSegment(text, finalText, resolvedTarget, source, Name);
         Logger.Info($"MyMemory translation completed. source={source}, target={resolvedTarget}, chars={text.Length}, resultChars={finalText.Length}, chunks={chunks.Count}.");
         return new TranslationResult(finalText, source.ToUpperInvariant(), Name) { TargetLanguage = resolvedTarget };
     }

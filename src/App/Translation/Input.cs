@@ -70,7 +70,7 @@ internal sealed record ShortcutPress(int Chord, uint Tick, FocusSnapshot Focus, 
     /// 4294967000 and tick 200 differ by 496.
     /// </summary>
     internal bool IsChordWithinWindow(int chord, uint tick, uint now) => chord == Chord && (tick - Tick) < 1500 && (now - Tick) < 1500;
-    internal bool Matches(FocusSnapshot focus, long epoch, long sequence) => epoch == Epoch && sequence == Sequence && FocusMatcher.Matches(Focus, focus);
+    internal bool Matches(FocusSnapshot focus, long epoch, long sequence) => epoch == Epoch && sequence == Sequence && ElementIdentity.SameElement(Focus, focus);
 }
 
 internal static class KeyCodes

@@ -31,7 +31,7 @@ internal sealed record TranslationRequest(
     /// matches the source text.
     /// </summary>
     internal bool IsStillValid(FocusSnapshot foregroundTarget, SelectionProbe probe) =>
-        FocusComparison.CanonicallyMatches(Target, foregroundTarget)
+        ElementIdentity.SameElement(Target, foregroundTarget)
         && SelectionProbe.SelectionMatches(SourceText, SourceIdentity, probe);
 
     /// <summary>

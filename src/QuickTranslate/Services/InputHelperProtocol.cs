@@ -60,7 +60,7 @@ internal sealed class InputHelperResponse
     public SelectionProbe? Probe { get; set; }
 
     /// <summary>
-    /// Only ClipboardChangedException and ClipboardSnapshotNotPortableException get an ErrorCode;
+    /// Only ClipboardChangedException and UnportableFormatException get an ErrorCode;
     /// every other failure leaves it null, so CreateException turns it into
     /// InvalidOperationException.
     /// </summary>
@@ -71,7 +71,7 @@ internal sealed class InputHelperResponse
             Error = exception.Message,
             ErrorCode = "clipboard_changed",
         },
-        ClipboardSnapshotNotPortableException notPortable => new()
+        UnportableFormatException notPortable => new()
         {
             Error = notPortable.Message,
             ErrorCode = "clipboard_snapshot_not_portable",
@@ -99,7 +99,7 @@ internal sealed class InputHelperResponse
         if (!Success && operation == "capture"
             && ErrorCode == "clipboard_snapshot_not_portable")
         {
-            return new ClipboardSnapshotNotPortableException(
+            return new UnportableFormatException(
                 message,
                 ClipboardFormatId,
                 ClipboardFormatName,
