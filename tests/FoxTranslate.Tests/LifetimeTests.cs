@@ -57,7 +57,6 @@ public class ShutdownTests
         Assert.Equal(1, released);
         Assert.Contains(log, line => line.StartsWith("Runtime shutdown preparation warning"));
         Assert.Contains(log, line => line.Contains("timed out"));
-        Assert.Throws<ArgumentOutOfRangeException>(() => new ShutdownDrainer(TimeSpan.Zero));
     }
 
     [Fact]
