@@ -165,3 +165,13 @@ public class UnicodeTextSenderTests
         Assert.Equal(UnicodeSendResult.Uncertain, new UnicodeTextSender((_, _) => 2, _ => true).Send("abc", () => true));
     }
 }
+
+public class InputHelperTests
+{
+    [Fact]
+    public void OrdinaryStartIsNoHelperAndInputHasTheSizeWindowsRequires()
+    {
+        Assert.False(InputHelperHost.HandleCommandLine(["--self-test"]));
+        Assert.Equal(Environment.Is64BitProcess ? 40 : 28, SendInput.InputStructSize);
+    }
+}
