@@ -326,14 +326,14 @@ internal static class SelfTestRunner
         var windows = System.Windows.Application.Current.Windows.Cast<Window>().ToHashSet();
         var pointer = System.Windows.Forms.Cursor.Position;
         var foreground = ElementIdentity.GetForegroundWindow();
-        using var indicator = new FocusIndicatorOverlay();
-        indicator.ShowLoading(77, 4, () => true, () => new System.Drawing.Rectangle(
+        using var indicator = new ShortcutIndicator();
+        indicator.BeginTracking(77, 4, () => true, () => new System.Drawing.Rectangle(
             pointer.X,
             pointer.Y,
             1,
             1), null);
-        indicator.ShowError(77, "");
-        indicator.Dismiss(77);
+        indicator.ShowErrorFeedback(77, "Редактор не подтвердил замену выделенного текста. Проверьте текст в исходном поле.");
+        indicator.CompleteSequence(77);
 
         var window = System.Windows.Application.Current.Windows.Cast<Window>()
             .Single(w => !windows.Contains(w));
@@ -364,8 +364,8 @@ internal static class SelfTestRunner
             reasonLocation.Y < 0 || reasonLocation.Y + expectedReason.DesiredSize.Height > window.ActualHeight + 1)
             throw new InvalidOperationException("Multiline error reason was clipped.");
 
-        indicator.RecordKeyboardInput(5);
-        indicator.ShowError(77, "");
+        indicator.HideIfOwner(5);
+        indicator.ShowErrorFeedback(77, "");
         if (window.IsVisible)
             throw new InvalidOperationException("A stale error survived a new selection.");
     }
@@ -389,38 +389,38 @@ internal static class SelfTestRunner
             DateTimeOffset.UtcNow, DateTimeOffset.UtcNow)
         { RequestId = 1, SourceWritable = true };
         var inlineMachine = new KeyboardFeedbackController();
-        inlineMachine.StartLoading(1, 0, 0);
-        var inlineLoading = inlineMachine.Evaluate(700, true, true);
+        inlineMachine.Begin(1, 0, 0);
+        var inlineLoading = inlineMachine.GetFrame(700, true, true);
         if (inlineLoading.Text != "Переводит...")
             throw new InvalidOperationException("Keyboard progress animation did not reach three dots.");
-        inlineMachine.ShowError(1, "", 1000);
-        inlineMachine.DetachUnpinnedResult(1);
-        var delayedError = inlineMachine.Evaluate(1200, true, true);
+        inlineMachine.Fail(1, "", 1000);
+        inlineMachine.DismissIfOwned(1);
+        var delayedError = inlineMachine.GetFrame(1200, true, true);
         if (delayedError.Phase != KeyboardFeedbackPhase.Error ||
-            inlineMachine.Evaluate(1300, false, true).Phase != KeyboardFeedbackPhase.Hidden)
+            inlineMachine.GetFrame(1300, false, true).Phase != KeyboardFeedbackPhase.Hidden)
             throw new InvalidOperationException("Keyboard error lifetime is inconsistent.");
-        if (TranslationSessionPolicy.KeyboardFailure(KeyboardOutcome.Empty, new ResultHydrationCoordinator(false)) != null)
+        if (TranslationSessionPolicy.KeyboardFailure(ReplaceResult.Empty, new ResultHydrationCoordinator(false)) != null)
             throw new InvalidOperationException("Empty selection reported as a keyboard failure.");
 
-        inlineMachine.StartLoading(2, 1400, 20);
-        var movedLoading = inlineMachine.Evaluate(1700, true, false);
-        if (movedLoading.Phase != KeyboardFeedbackPhase.Hidden || !inlineMachine.RetireAfterSuppression(21))
+        inlineMachine.Begin(2, 1400, 20);
+        var movedLoading = inlineMachine.GetFrame(1700, true, false);
+        if (movedLoading.Phase != KeyboardFeedbackPhase.Hidden || !inlineMachine.DismissIfStale(21))
             throw new InvalidOperationException("Keyboard feedback outlived the original input.");
-        inlineMachine.ShowError(2, "", 1701);
-        var staleLoading = inlineMachine.Evaluate(1800, true, true);
+        inlineMachine.Fail(2, "", 1701);
+        var staleLoading = inlineMachine.GetFrame(1800, true, true);
         if (staleLoading.Phase != KeyboardFeedbackPhase.Hidden)
             throw new InvalidOperationException("Delayed keyboard result appeared after a mouse gesture.");
 
         var hydration = new ResultHydrationCoordinator(false);
         hydration.EnsureShowing();
-        if (hydration.Activate(inlineSample, () => throw new InvalidOperationException("Keyboard translation opened a preview.")) != KeyboardResultStatus.Ready ||
+        if (hydration.Activate(inlineSample, () => throw new InvalidOperationException("Keyboard translation opened a preview.")) != SelectionProbeResult.Ready ||
             hydration.Result != inlineSample)
             throw new InvalidOperationException("Silent keyboard result was lost.");
 
         var inlineWrites = 0;
         var coldTranslate = TranslationSessionPolicy.BeginAsync(
             null,
-            () => new KeyboardRequest(1, 1, field, Task.FromResult(KeyboardResultStatus.Shown)),
+            () => new KeyboardRequest(1, 1, field, Task.FromResult(SelectionProbeResult.Shown)),
             () => true,
             requestId => requestId != inlineSample.RequestId ? null : inlineSample,
             () => Task.FromResult(true),
@@ -431,46 +431,46 @@ internal static class SelfTestRunner
             },
             CancellationToken.None);
         if (coldTranslate.GetAwaiter().GetResult() !=
-                KeyboardOutcome.Replacing || inlineWrites != 1 ||
+                ReplaceResult.AppliedOrReported || inlineWrites != 1 ||
             !TranslationSessionPolicy.ShouldReplaceOnTranslate(
                 ShortcutAction.Replace, new AppSettings()))
             throw new InvalidOperationException("Cold translate-and-replace shortcut failed.");
 
-        var translateShortcut = KeyCodes.KeyFor(3, 118);
-        var replaceShortcut = KeyCodes.KeyFor(2, 87);
+        var translateShortcut = KeyCodes.Combine(3, 118);
+        var replaceShortcut = KeyCodes.Combine(2, 87);
         var reservations = new Dictionary<int, int>();
         using (var shortcuts = new ShortcutReservations(
             (key, value) => reservations.TryAdd(key, value),
             key => reservations.Remove(key)))
         {
-            shortcuts.ConfigureSelectShortcut(translateShortcut, replaceShortcut, () => { });
-            if (reservations.Count != 2 || shortcuts.IsRegisteredShortcut(KeyCodes.KeyFor(2, 68)))
+            shortcuts.ApplyBindings(translateShortcut, replaceShortcut, () => { });
+            if (reservations.Count != 2 || shortcuts.IsChordRegistered(KeyCodes.Combine(2, 68)))
                 throw new InvalidOperationException("An unassigned shortcut was registered.");
 
-            Func<int, uint, bool> routeShortcut = (key, _) => shortcuts.IsRegisteredShortcut(KeyCodes.KeyFor(2, key));
+            Func<int, uint, bool> routeShortcut = (key, _) => shortcuts.IsChordRegistered(KeyCodes.Combine(2, key));
             var keyboard = new KeyInputRouter();
-            if (keyboard.Apply(65, true, 10, routeShortcut) != KeyInputResult.PassThrough ||
-                keyboard.Apply(87, true, 11, routeShortcut) != KeyInputResult.Registered ||
-                keyboard.Apply(87, true, 12, routeShortcut) != KeyInputResult.SuppressRepeat ||
-                keyboard.Apply(87, false, 13, routeShortcut) != KeyInputResult.PassThrough)
+            if (keyboard.Process(65, true, 10, routeShortcut) != KeyInputResult.Pass ||
+                keyboard.Process(87, true, 11, routeShortcut) != KeyInputResult.Registered ||
+                keyboard.Process(87, true, 12, routeShortcut) != KeyInputResult.SuppressRepeat ||
+                keyboard.Process(87, false, 13, routeShortcut) != KeyInputResult.Pass)
                 throw new InvalidOperationException("Ctrl+A / Ctrl+W input routing failed.");
-            if (shortcuts.TestActivateShortcut(replaceShortcut, _ => false))
+            if (shortcuts.MatchesChord(replaceShortcut, _ => false))
                 throw new InvalidOperationException("A stale Ctrl was accepted for plain W.");
-            keyboard.Apply(87, true, 20, routeShortcut);
-            keyboard.ReleaseCapturedKeys(_ => true, _ => { });
-            keyboard.ReleaseCapturedKeys(_ => true, _ => { });
-            if (keyboard.Apply(87, true, 350, (_, _) => false) != KeyInputResult.PassThrough)
+            keyboard.Process(87, true, 20, routeShortcut);
+            keyboard.ForgetReleased(_ => true, _ => { });
+            keyboard.ForgetReleased(_ => true, _ => { });
+            if (keyboard.Process(87, true, 350, (_, _) => false) != KeyInputResult.Pass)
                 throw new InvalidOperationException("W remained captured after two released samples.");
 
             var registration = reservations.Single(p => p.Value == replaceShortcut);
             var second = registration.Key;
-            if (!shortcuts.TestTryShortcut(second, replaceShortcut, out var shortcutAction) ||
+            if (!shortcuts.TryGetAction(second, replaceShortcut, out var shortcutAction) ||
                 shortcutAction != ShortcutAction.Replace ||
-                KeyCodes.IsTypingKey(KeyCodes.KeyFor(2, 67)))
+                KeyCodes.IsValidChord(KeyCodes.Combine(2, 67)))
                 throw new InvalidOperationException("Shortcut mapping or typing guard failed.");
-            shortcuts.ConfigureSelectShortcut(replaceShortcut, translateShortcut, () => { });
-            if (!shortcuts.TestTryShortcut(second, replaceShortcut, out shortcutAction) ||
-                shortcutAction != ShortcutAction.Translate)
+            shortcuts.ApplyBindings(replaceShortcut, translateShortcut, () => { });
+            if (!shortcuts.TryGetAction(second, replaceShortcut, out shortcutAction) ||
+                shortcutAction != ShortcutAction.SelectField)
                 throw new InvalidOperationException("Swapped shortcut mapping failed.");
         }
 
@@ -483,13 +483,13 @@ internal static class SelfTestRunner
                 return 1;
             },
             ch => recovered && ch == 'Я');
-        if (sender.TypeUnicode("Я", () => true) != UnicodeSendResult.Uncertain ||
-            sender.TypeUnicode("Я", () => true) != UnicodeSendResult.Rejected ||
+        if (sender.Send("Я", () => true) != UnicodeSendResult.Uncertain ||
+            sender.Send("Я", () => true) != UnicodeSendResult.NotSent ||
             unknownSubmissions != 1)
             throw new InvalidOperationException("An unresolved Unicode press allowed a second text write.");
 
         recovered = true;
-        if (!sender.FinishPendingUpAfterHostCancellation() || sender.HasPendingRelease)
+        if (!sender.TryFlushPendingRelease() || sender.HasPendingRelease)
             throw new InvalidOperationException("Unicode key-up recovery failed.");
 
         if (reservations.Count != 0)
@@ -514,16 +514,16 @@ internal static class SelfTestRunner
             throw new InvalidOperationException("AppSettings JSON round-trip returned null.");
 
         // A ru->en result must not poison later en->ru detection.
-        LanguageDirectionResolver.RememberResultDirection("FoxTranslate AI", "RU");
-        LanguageDirectionResolver.RememberResultDirection("MyMemory", "EN");
-        if (LanguageDirectionResolver.DirectionBySourceScript("ключи и Translation Memory остались как в 0.10.21", "RU", true) != "EN")
+        LanguageDirectionResolver.ValidateProvider("FoxTranslate AI", "RU");
+        LanguageDirectionResolver.ValidateProvider("MyMemory", "EN");
+        if (LanguageDirectionResolver.ResolveTargetLanguage("ключи и Translation Memory остались как в 0.10.21", "RU", true) != "EN")
             throw new InvalidOperationException("FOX AUTO direction regression for mixed Russian technical text.");
 
-        if (!MouseTranslationSkipHeuristics.ShouldSkipProgrammingText("https://service.example/v1/query", out _) ||
-            !MouseTranslationSkipHeuristics.ShouldSkipProgrammingText("docker compose up -d api", out _) ||
-            !MouseTranslationSkipHeuristics.ShouldSkipProgrammingText(".\\build-exe.ps1", out _) ||
-            !MouseTranslationSkipHeuristics.ShouldSkipProgrammingText("Console.WriteLine(\"hello\");", out _) ||
-            MouseTranslationSkipHeuristics.ShouldSkipProgrammingText("Это обычное предложение для перевода.", out _))
+        if (!TextClassifier.TryClassify("https://service.example/v1/query", out _) ||
+            !TextClassifier.TryClassify("docker compose up -d api", out _) ||
+            !TextClassifier.TryClassify(".\\build-exe.ps1", out _) ||
+            !TextClassifier.TryClassify("Console.WriteLine(\"hello\");", out _) ||
+            TextClassifier.TryClassify("Это обычное предложение для перевода.", out _))
             throw new InvalidOperationException("Automatic mouse selection guard regression.");
 
         // Technical terms protected from translation must survive in the result.
@@ -533,7 +533,7 @@ internal static class SelfTestRunner
         if (!tmCandidate.Contains("Translation Memory", StringComparison.Ordinal))
             throw new InvalidOperationException("Technical term preservation regression.");
 
-        if (string.Concat(TextSplitter.SplitText("", 32))
+        if (string.Concat(TextSplitter.SplitText("Первый абзац.\r\n\r\nВторой абзац с длинным предложением для проверки границ.", 32))
             != "Первый абзац.\r\n\r\nВторой абзац с длинным предложением для проверки границ.")
             throw new InvalidOperationException("Translation chunker lost or changed source characters.");
 

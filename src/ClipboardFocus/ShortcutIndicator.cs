@@ -111,7 +111,7 @@ internal sealed class ShortcutIndicator : IDisposable
                 return;
             }
 
-            if (_useTray || frame.Phase == KeyboardFeedbackPhase.None)
+            if (_useTray || frame.Phase == KeyboardFeedbackPhase.Hidden)
             {
                 return;
             }

@@ -102,7 +102,7 @@ namespace QuickTranslate
                 trayMenu.Items.Add(new System.Windows.Forms.ToolStripSeparator());
                 trayMenu.Items.Add("Выход", null, async (_, _) => await RequestExitAsync());
 
-                _trayAppIcon = AppIcons.CreateTrayIcon();
+                _trayAppIcon = AppIcons.LoadWindowIcon();
 
                 _trayIcon = new System.Windows.Forms.NotifyIcon
                 {

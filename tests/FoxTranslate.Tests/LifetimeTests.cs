@@ -80,3 +80,9 @@ public class ShutdownTests
         Assert.Equal(1, ran);
     }
 }
+
+public class SelfTestTests
+{
+    [Fact]
+    public void ReleaseSelfTestBehaviourContractsHold() => SelfTestRunner.VerifyBehaviourContracts();
+}
