@@ -75,7 +75,6 @@ public partial class MainWindow : Window
         _settingsWindow = new SettingsWindow(_store, _settings, ApplySettings);
         _settingsWindow.Closed += (_, _) => _settingsWindow = null;
         _settingsWindow.Show();
-        _settingsWindow.Activate();
     }
 
     private void ApplySettings(AppSettings settings)
