@@ -27,9 +27,13 @@ public partial class MainWindow : Window
     private AppSettings _settings;
     private SettingsWindow? _settingsWindow;
     private bool _allowClose;
+    private (double MinWidth, double MinHeight, double Width, double Height) _fullSize;
 
     public MainWindow() : this(new SettingsStore().LoadSettings())
     {
+        // Only the program's own window runs the runtime, once it has its handle; the self-test's
+        // window does not.
+        SourceInitialized += (_, _) => StartRuntime();
     }
 
     public MainWindow(AppSettings settings)
@@ -81,6 +85,7 @@ public partial class MainWindow : Window
     {
         _settings = settings;
         ApplyTextSize();
+        ApplyShortcuts();
     }
 
     /// <summary>
@@ -98,6 +103,7 @@ public partial class MainWindow : Window
     internal async Task ExitApplicationAsync()
     {
         await StopRuntimeAsync();
+        _translation.Dispose();
         _allowClose = true;
         Close();
     }
@@ -113,10 +119,12 @@ public partial class MainWindow : Window
             () =>
             {
                 _lifetime.Cancel();
+                StopInput();
                 pending = [.. _operations];
                 Hide();
             },
-            () => Task.WhenAll(pending));
+            () => Task.WhenAll(pending),
+            () => _unicode.TryFlushPendingRelease());
     }
 
     internal void AllowSelfTestClose() => _allowClose = true;
@@ -128,7 +136,14 @@ public partial class MainWindow : Window
     {
         FullLayoutGrid.Visibility = Visibility.Collapsed;
         MouseInlineGrid.Visibility = Visibility.Visible;
+        if (ResizeMode != ResizeMode.NoResize)
+        {
+            // The full translator's size comes back with it; the card has no minimum size.
+            _fullSize = (MinWidth, MinHeight, Width, Height);
+            MinWidth = MinHeight = 0;
+        }
         ResizeMode = ResizeMode.NoResize;
+        ShowActivated = false;
         WindowActivation.SetNoActivateWithoutFocus(new WindowInteropHelper(this).EnsureHandle(), true, false);
     }
 
@@ -164,6 +179,10 @@ public partial class MainWindow : Window
         MouseInlineText.BeginAnimation(TextBlock.TextProperty, null);
         MouseInlineGrid.Visibility = Visibility.Collapsed;
         FullLayoutGrid.Visibility = Visibility.Visible;
+        if (ResizeMode == ResizeMode.NoResize)
+        {
+            (MinWidth, MinHeight, Width, Height) = _fullSize;
+        }
         ResizeMode = ResizeMode.CanResize;
         SourceBox.Text = source;
         TranslationBox.Text = translation;
@@ -283,18 +302,13 @@ public partial class MainWindow : Window
 
     private void Close_Click(object sender, RoutedEventArgs e) => Hide();
 
-    private async void Copy_Click(object sender, RoutedEventArgs e)
+    private void Copy_Click(object sender, RoutedEventArgs e)
     {
         var text = sender == MouseCopyButton ? MouseInlineText.Text : TranslationBox.Text;
-        if (text.Length == 0)
+        if (text.Length != 0)
         {
-            return;
+            Track(ClipboardTransfer.CopyText(text, _lifetime.Token));
         }
-        var copy = ClipboardTransfer.CopyText(text, _lifetime.Token);
-        _operations.Add(copy);
-        try { await copy; }
-        catch (Exception ex) { Logger.Error("Copying the translation failed.", ex); }
-        finally { _operations.Remove(copy); }
     }
 
     /// <summary>
