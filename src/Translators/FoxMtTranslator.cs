@@ -77,6 +77,14 @@ internal sealed class FoxMtTranslator : ITranslationProvider
             }
             var translated = translatedElement.GetString()!;
             var detected = root.TryGetProperty("source_lang", out var sourceElement) && sourceElement.ValueKind == JsonValueKind.String ? sourceElement.GetString() : null;
+            if (source is null && LanguageDirectionResolver.IsSourceSameAsTarget(target, detected, _autoReverseRuEn))
+            {
+                // The service read the text as already in the target: translate it all into the other language.
+                target = LanguageDirectionResolver.GetOppositeLanguage(target);
+                source = detected;
+                index = -1;
+                continue;
+            }
             source ??= detected;
             LanguageDirectionResolver.ValidateChunk(chunk, translated, target, detected, Name, index, chunks.Count);
             result.SetPart(index, chunk, translated);

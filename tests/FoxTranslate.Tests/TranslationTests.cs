@@ -70,6 +70,25 @@ public class TranslationServiceTests
     }
 
     [Fact]
+    public async Task FoxMtTranslatesIntoTheOtherLanguageWhenTheSourceIsAlreadyInTheTarget()
+    {
+        var targets = new List<string?>();
+        var handler = new StubHandler(request =>
+        {
+            var target = JsonDocument.Parse(request.Content!.ReadAsStream()).RootElement.GetProperty("target_lang").GetString();
+            targets.Add(target);
+            return target == "RU"
+                ? StubHandler.Json("""{"translation":"Иван Петров 2024","source_lang":"ru"}""")
+                : StubHandler.Json("""{"translation":"Ivan Petrov 2024","source_lang":"ru"}""");
+        });
+
+        var result = await new FoxMtTranslator(new HttpClient(handler), "user-key").TranslateAsync("Иван Petrov 2024", "RU");
+
+        Assert.Equal(["RU", "EN"], targets);
+        Assert.Equal(("Ivan Petrov 2024", "EN"), (result.Text, result.TargetLanguage));
+    }
+
+    [Fact]
     public async Task MissingKeyFailsWithoutARequest()
     {
         var handler = new StubHandler(_ => throw new InvalidOperationException("no request expected"));
