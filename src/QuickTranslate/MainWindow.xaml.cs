@@ -65,9 +65,14 @@ public partial class MainWindow : Window
             : (1, 1);
     }
 
-    internal string ReplacementShortcutStatus() => _settings.ReplaceShortcut == 0
-        ? "Замена перевода: клавиши не назначены"
-        : "Замена перевода: " + KeyCodes.ChordLabel(_settings.ReplaceShortcut);
+    /// <summary>
+    /// The replace shortcut that Windows has registered, not the one the settings ask for.
+    /// </summary>
+    internal string ReplacementShortcutStatus()
+    {
+        var chord = _shortcuts?.GetChordForAction(ShortcutAction.Replace) ?? 0;
+        return chord == 0 ? "Замена перевода: клавиши не назначены" : "Замена перевода: " + KeyCodes.ChordLabel(chord);
+    }
 
     internal void OpenSettings()
     {
@@ -94,6 +99,7 @@ public partial class MainWindow : Window
     internal void ShowLastResult()
     {
         var cursor = System.Windows.Forms.Cursor.Position;
+        if (_lastResult is { } last) Remember(last);
         ShowFullMouseTranslator(SourceBox.Text, TranslationBox.Text, StatusLabel.Text, cursor.X, cursor.Y, true);
     }
 
@@ -156,11 +162,20 @@ public partial class MainWindow : Window
     {
         MouseInlineText.BeginAnimation(TextBlock.TextProperty, null);
         var available = new Size(maxWidth, double.PositiveInfinity);
-        MouseInlineText.Text = source;
-        RootBorder.Measure(available);
+        void MeasureText(string text)
+        {
+            // A measure still valid for the same size is skipped, so each text is measured afresh.
+            MouseInlineText.Text = text;
+            for (DependencyObject? element = MouseInlineText; element is UIElement part;
+                 element = element == RootBorder ? null : VisualTreeHelper.GetParent(element))
+            {
+                part.InvalidateMeasure();
+            }
+            RootBorder.Measure(available);
+        }
+        MeasureText(source);
         var sourceWidth = RootBorder.DesiredSize.Width;
-        MouseInlineText.Text = translation;
-        RootBorder.Measure(available);
+        MeasureText(translation);
         var desired = RootBorder.DesiredSize;
         var chrome = desired.Height - MouseResultScrollViewer.DesiredSize.Height;
         var line = MouseInlineText.FontSize * MouseInlineText.FontFamily.LineSpacing;
