@@ -182,6 +182,7 @@ internal static class TextClassifier
 
     private static bool LooksLikeSourceCode(string value)
     {
+        value = value.ReplaceLineEndings("\n");
         if (CodeLead.IsMatch(value) || CodeLikeSingleLine.IsMatch(value.Trim()))
         {
             return true;

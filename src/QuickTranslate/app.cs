@@ -330,9 +330,9 @@ namespace QuickTranslate
 
             ReleaseSingleInstanceLocks();
 
-            // A zero timeout here, because ExitCoreAsync already gave the logger its bounded
-            // flush.
-            Logger.Shutdown(System.TimeSpan.Zero);
+            // Returns at once when ExitCoreAsync already gave the logger its bounded flush; the
+            // self-test and second-instance exits get that flush here.
+            Logger.Shutdown();
             base.OnExit(e);
         }
     }

@@ -105,7 +105,7 @@ internal static class KeyCodes
         return key is >= 112 and <= 122 && modifier is >= 1 and <= 7 && !(key == 115 && modifier is 1 or 2);
     }
     internal static string KeyName(int key) => key == 0 ? "Не назначена" : key is >= 65 and <= 90 ? ((char)key).ToString() : "F" + (key - 111);
-    internal static string ChordLabel(int hotkey) => ModifierLabels[GetModifiers(hotkey)] + " + " + KeyName(GetKey(hotkey));
+    internal static string ChordLabel(int hotkey) => hotkey == 0 ? KeyName(0) : ModifierLabels[GetModifiers(hotkey)] + " + " + KeyName(GetKey(hotkey));
     internal static void EnsureDistinct(int manualHotkey, int autoHotkey)
     {
         if (!IsValidChord(manualHotkey) || !IsValidChord(autoHotkey))

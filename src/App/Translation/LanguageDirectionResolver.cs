@@ -421,7 +421,7 @@ namespace App.Translation
 
         internal static string TrimPunctuation(string s)
         {
-            return s.Trim('`', '\'', '"', '(', ')', '[', ']', '{', '}', '<', '>', ',', ';', ':', '!', '?');
+            return s.Trim('`', '\'', '"', '(', ')', '[', ']', '{', '}', '<', '>', ',', '.', ';', ':', '!', '?');
         }
 
         internal static bool IsIgnorableToken(string s)
