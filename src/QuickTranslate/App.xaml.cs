@@ -65,8 +65,7 @@ namespace QuickTranslate
                 // Explicit shutdown keeps the app alive with no visible window. Only Shutdown ends
                 // it: the tray exit path, a failed startup, or the self-test path.
                 ShutdownMode = ShutdownMode.OnExplicitShutdown;
-                int selfTestExitCode = SelfTestRunner.RunReleaseSelfTest();
-                Shutdown(selfTestExitCode);
+                Shutdown(SelfTestRunner.RunReleaseSelfTest());
                 return;
             }
 
@@ -102,7 +101,7 @@ namespace QuickTranslate
                 trayMenu.Items.Add(new System.Windows.Forms.ToolStripSeparator());
                 trayMenu.Items.Add("Выход", null, async (_, _) => await RequestExitAsync());
 
-                _trayAppIcon = AppIcons.LoadWindowIcon();
+                _trayAppIcon = AppIcons.LoadTrayIcon();
 
                 _trayIcon = new System.Windows.Forms.NotifyIcon
                 {
@@ -161,7 +160,7 @@ namespace QuickTranslate
                 var mainShutdown = _mainWindow?.ExitApplicationAsync() ?? Task.CompletedTask;
 
                 // Close UI surfaces before awaiting the worker/process cleanup.
-                foreach (System.Windows.Window window in System.Linq.Enumerable.ToArray(System.Linq.Enumerable.OfType<System.Windows.Window>(Windows)))
+                foreach (Window window in Windows.OfType<Window>().ToArray())
                 {
                     if (!ReferenceEquals(window, _mainWindow))
                     {

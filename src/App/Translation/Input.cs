@@ -15,7 +15,7 @@ internal sealed class KeyboardFeedbackController
     /// <summary>
     /// Yields a 0,1,2,3,2,1 dot cycle. For step 4, min(4, 6-4) gives 2 dots.
     /// </summary>
-    internal static string BuildProgressDots(int step) => new('.', Math.Min(step % 6, 6 - step % 6));
+    internal static string BuildProgressDots(int step) => new('.', Math.Min(step % Steps, Steps - step % Steps));
     internal void Begin(long owner, long now, long inputEpoch = 0)
     { Owner = owner; _inputEpoch = inputEpoch; _started = now; _phase = KeyboardFeedbackPhase.Translating; _error = ""; }
     internal void MarkInserting(long owner)
@@ -52,7 +52,7 @@ internal sealed class KeyboardFeedbackController
         // Turning visuals off hides progress but still shows errors.
         if (_phase == KeyboardFeedbackPhase.Hidden || elapsed < 0 || !visualsEnabled) return new(KeyboardFeedbackPhase.Hidden, "");
         var verb = _phase == KeyboardFeedbackPhase.Inserting ? "Подставляет" : "Переводит";
-        return new(_phase, verb + BuildProgressDots((int)(elapsed / StepMs % 6)));
+        return new(_phase, verb + BuildProgressDots((int)(elapsed / StepMs % Steps)));
     }
 }
 

@@ -114,11 +114,11 @@ namespace App.Translation
         {
             RuntimeHelpers.EnsureSufficientExecutionStack();
             builder.Append("Text = ");
-            builder.Append((object)Text);
+            builder.Append(Text);
             builder.Append(", DetectedSourceLanguage = ");
-            builder.Append((object)DetectedSourceLanguage);
+            builder.Append(DetectedSourceLanguage);
             builder.Append(", ProviderName = ");
-            builder.Append((object)ProviderName);
+            builder.Append(ProviderName);
             return true;
         }
 

@@ -69,12 +69,12 @@ internal sealed class InputHelperResponse
         ClipboardChangedException => new()
         {
             Error = exception.Message,
-            ErrorCode = "clipboard_changed",
+            ErrorCode = ClipboardChangedException.ErrorCode,
         },
         UnportableFormatException notPortable => new()
         {
             Error = notPortable.Message,
-            ErrorCode = "clipboard_snapshot_not_portable",
+            ErrorCode = UnportableFormatException.ErrorCode,
             ClipboardFormatId = notPortable.FormatId,
             ClipboardFormatName = notPortable.FormatName,
             ClipboardReasonCode = notPortable.ReasonCode,
@@ -97,7 +97,7 @@ internal sealed class InputHelperResponse
         // A failure response with no Error text still yields a non-empty message.
         string message = Error ?? "Помощник ввода завершился с ошибкой.";
         if (!Success && operation == "capture"
-            && ErrorCode == "clipboard_snapshot_not_portable")
+            && ErrorCode == UnportableFormatException.ErrorCode)
         {
             return new UnportableFormatException(
                 message,
@@ -106,7 +106,7 @@ internal sealed class InputHelperResponse
                 ClipboardReasonCode);
         }
         if (!Success && operation == "set"
-            && ErrorCode == "clipboard_changed")
+            && ErrorCode == ClipboardChangedException.ErrorCode)
         {
             // The helper's message is dropped here; the exception is rebuilt from its own type.
             return new ClipboardChangedException();
