@@ -38,7 +38,7 @@ internal static class AppIcons
         }
     }
 
-    public static Icon LoadWindowIcon()
+    public static Icon LoadTrayIcon()
     {
         try
         {

@@ -34,9 +34,9 @@ internal static class ReplaceEligibility
         {
             await session.RunCheck(token, true);
         }
-        catch (AllocationExpiredException)
+        catch (SelectionExpiredException)
         {
-            // Only an expired allocation means "not eligible"; any other exception from RunCheck
+            // Only an expired selection means "not eligible"; any other exception from RunCheck
             // reaches the caller.
             return false;
         }

@@ -114,13 +114,13 @@ internal readonly struct ReplacementFocusResult : IEquatable<ReplacementFocusRes
     {
         // Confirmed is left out of the hash because it follows from Final; equal values therefore
         // still hash alike.
-        int builder = EqualityComparer<FocusState>.Default.GetHashCode(Initial);
+        int hash = EqualityComparer<FocusState>.Default.GetHashCode(Initial);
         // Multiplication is unchecked by default, so overflow wraps instead of throwing; keep the
         // field order, since the result depends on it.
-        builder = builder * -1521134295 + EqualityComparer<FocusState>.Default.GetHashCode(Final);
-        builder = builder * -1521134295 + EqualityComparer<FocusSnapshot>.Default.GetHashCode(Observed);
-        builder = builder * -1521134295 + EqualityComparer<bool>.Default.GetHashCode(RequestedActivation);
-        return builder;
+        hash = hash * -1521134295 + EqualityComparer<FocusState>.Default.GetHashCode(Final);
+        hash = hash * -1521134295 + EqualityComparer<FocusSnapshot>.Default.GetHashCode(Observed);
+        hash = hash * -1521134295 + EqualityComparer<bool>.Default.GetHashCode(RequestedActivation);
+        return hash;
     }
 
     /// <summary>

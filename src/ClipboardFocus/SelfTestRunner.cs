@@ -53,46 +53,46 @@ internal static class SelfTestRunner
             VerifyPresentation(win, settings);
             VerifyUnpinnedCancellation();
             VerifyShortcutIndicator();
-            var settings_window = new QuickTranslate.Views.SettingsWindow(new SettingsStore(), null, null);
-            if (win.Icon is null || settings_window.Icon is null)
+            var settingsWindow = new QuickTranslate.Views.SettingsWindow(new SettingsStore(), null, null);
+            if (win.Icon is null || settingsWindow.Icon is null)
                 throw new InvalidOperationException("The packaged application icon could not be loaded by WPF.");
-            if (settings_window.FindName("FoxMtKeyBox") is null || settings_window.FindName("FoxMtFallbackCheck") is null)
+            if (settingsWindow.FindName("FoxMtKeyBox") is null || settingsWindow.FindName("FoxMtFallbackCheck") is null)
                 throw new InvalidOperationException("SettingsWindow BAML self-test could not resolve required controls.");
-            if (settings_window.FindName("FoxMtAllowMemoryCheck") is not null ||
-                settings_window.FindName("TargetLanguageCombo") is not null ||
-                settings_window.FindName("PinPopupCheck") is not null ||
-                settings_window.FindName("LocalMemoryCheck") is not null)
+            if (settingsWindow.FindName("FoxMtAllowMemoryCheck") is not null ||
+                settingsWindow.FindName("TargetLanguageCombo") is not null ||
+                settingsWindow.FindName("PinPopupCheck") is not null ||
+                settingsWindow.FindName("LocalMemoryCheck") is not null)
                 throw new InvalidOperationException("Removed Settings controls unexpectedly remain in BAML.");
-            if (!Equals(settings_window.MouseFullViewCheck.Content, "Показывать полный переводчик") ||
-                settings_window.FindName("ShowSourceTextCheck") is not null ||
+            if (!Equals(settingsWindow.MouseFullViewCheck.Content, "Показывать полный переводчик") ||
+                settingsWindow.FindName("ShowSourceTextCheck") is not null ||
                 win.FindName("SourceToggleButton") is not null)
                 throw new InvalidOperationException("Expected a single full translator preference.");
-            if (settings_window.FindName("ReplaceOnTranslate") is not null ||
-                settings_window.FindName("TranslateKey") is not null ||
-                settings_window.FindName("TranslateMods") is not null)
+            if (settingsWindow.FindName("ReplaceOnTranslate") is not null ||
+                settingsWindow.FindName("TranslateKey") is not null ||
+                settingsWindow.FindName("TranslateMods") is not null)
                 throw new InvalidOperationException("Removed shortcut controls remain in settings.");
-            bool? originalMouseEnabled = settings_window.MouseSelectionCheck.IsChecked;
-            settings_window.SelectKey.SelectedIndex = 0;
-            settings_window.MouseSelectionCheck.IsChecked = false;
-            if (settings_window.MouseFullViewCheck.IsEnabled)
+            bool? originalMouseEnabled = settingsWindow.MouseSelectionCheck.IsChecked;
+            settingsWindow.SelectKey.SelectedIndex = 0;
+            settingsWindow.MouseSelectionCheck.IsChecked = false;
+            if (settingsWindow.MouseFullViewCheck.IsEnabled)
                 throw new InvalidOperationException("Full view enabled without mouse translation.");
-            settings_window.ReplaceKey.SelectedIndex = Array.IndexOf(KeyCodes.Keys, 0x57);
-            if (!settings_window.ReplaceMods.Items.Contains("Ctrl"))
+            settingsWindow.ReplaceKey.SelectedIndex = Array.IndexOf(KeyCodes.Keys, 0x57);
+            if (!settingsWindow.ReplaceMods.Items.Contains("Ctrl"))
                 throw new InvalidOperationException("Ctrl+W replacement unavailable.");
-            settings_window.SelectKey.SelectedIndex = 7;
-            settings_window.SelectAndTranslate.IsChecked = true;
-            if (!settings_window.MouseFullViewCheck.IsEnabled)
+            settingsWindow.SelectKey.SelectedIndex = 7;
+            settingsWindow.SelectAndTranslate.IsChecked = true;
+            if (!settingsWindow.MouseFullViewCheck.IsEnabled)
                 throw new InvalidOperationException("Full view unavailable for field shortcuts.");
-            settings_window.MouseSelectionCheck.IsChecked = true;
-            if (!settings_window.MouseFullViewCheck.IsEnabled)
+            settingsWindow.MouseSelectionCheck.IsChecked = true;
+            if (!settingsWindow.MouseFullViewCheck.IsEnabled)
                 throw new InvalidOperationException("Full view unavailable with mouse translation.");
-            settings_window.MouseSelectionCheck.IsChecked = originalMouseEnabled;
-            VerifySettingsLayout(settings_window);
+            settingsWindow.MouseSelectionCheck.IsChecked = originalMouseEnabled;
+            VerifySettingsLayout(settingsWindow);
             using var service = new TranslationService();
             var provider = service.Translate(new AppSettings { FoxMtFallbackEnabled = false, TargetLanguage = "RU", AutoReverseRuEn = false }, false, null, null);
             if (provider.Name != "FoxTranslate AI")
                 throw new InvalidOperationException("Translation factory self-test returned the wrong provider.");
-            settings_window.Close();
+            settingsWindow.Close();
             win.AllowSelfTestClose();
             win.Close();
             Logger.Info("Release --self-test passed.");
@@ -127,7 +127,7 @@ internal static class SelfTestRunner
                 win.TranslationBox.Text = longText
                     ? string.Join('\n', Enumerable.Repeat("Translation line", 60))
                     : "Field\nValue";
-                win.TranslationBox.FontSize = longText ? 22 : originalTranslationSize;
+                win.TranslationBox.FontSize = longText ? AppSettings.MaxTextSize : originalTranslationSize;
                 root.Measure(size);
                 root.Arrange(new Rect(size));
                 root.UpdateLayout();
@@ -388,26 +388,26 @@ internal static class SelfTestRunner
             Guid.NewGuid(), "Пример", "Example", "", field, "test", true,
             DateTimeOffset.UtcNow, DateTimeOffset.UtcNow)
         { RequestId = 1, SourceWritable = true };
-        var inlineMachine = new KeyboardFeedbackController();
-        inlineMachine.Begin(1, 0, 0);
-        var inlineLoading = inlineMachine.GetFrame(700, true, true);
+        var feedback = new KeyboardFeedbackController();
+        feedback.Begin(1, 0, 0);
+        var inlineLoading = feedback.GetFrame(700, true, true);
         if (inlineLoading.Text != "Переводит...")
             throw new InvalidOperationException("Keyboard progress animation did not reach three dots.");
-        inlineMachine.Fail(1, "", 1000);
-        inlineMachine.DismissIfOwned(1);
-        var delayedError = inlineMachine.GetFrame(1200, true, true);
+        feedback.Fail(1, "", 1000);
+        feedback.DismissIfOwned(1);
+        var delayedError = feedback.GetFrame(1200, true, true);
         if (delayedError.Phase != KeyboardFeedbackPhase.Error ||
-            inlineMachine.GetFrame(1300, false, true).Phase != KeyboardFeedbackPhase.Hidden)
+            feedback.GetFrame(1300, false, true).Phase != KeyboardFeedbackPhase.Hidden)
             throw new InvalidOperationException("Keyboard error lifetime is inconsistent.");
         if (TranslationSessionPolicy.KeyboardFailure(ReplaceResult.Empty, new ResultHydrationCoordinator(false)) != null)
             throw new InvalidOperationException("Empty selection reported as a keyboard failure.");
 
-        inlineMachine.Begin(2, 1400, 20);
-        var movedLoading = inlineMachine.GetFrame(1700, true, false);
-        if (movedLoading.Phase != KeyboardFeedbackPhase.Hidden || !inlineMachine.DismissIfStale(21))
+        feedback.Begin(2, 1400, 20);
+        var movedLoading = feedback.GetFrame(1700, true, false);
+        if (movedLoading.Phase != KeyboardFeedbackPhase.Hidden || !feedback.DismissIfStale(21))
             throw new InvalidOperationException("Keyboard feedback outlived the original input.");
-        inlineMachine.Fail(2, "", 1701);
-        var staleLoading = inlineMachine.GetFrame(1800, true, true);
+        feedback.Fail(2, "", 1701);
+        var staleLoading = feedback.GetFrame(1800, true, true);
         if (staleLoading.Phase != KeyboardFeedbackPhase.Hidden)
             throw new InvalidOperationException("Delayed keyboard result appeared after a mouse gesture.");
 
@@ -462,14 +462,13 @@ internal static class SelfTestRunner
             if (keyboard.Process(87, true, 350, (_, _) => false) != KeyInputResult.Pass)
                 throw new InvalidOperationException("W remained captured after two released samples.");
 
-            var registration = reservations.Single(p => p.Value == replaceShortcut);
-            var second = registration.Key;
-            if (!shortcuts.TryGetAction(second, replaceShortcut, out var shortcutAction) ||
+            var replaceId = reservations.Single(p => p.Value == replaceShortcut).Key;
+            if (!shortcuts.TryGetAction(replaceId, replaceShortcut, out var shortcutAction) ||
                 shortcutAction != ShortcutAction.Replace ||
                 KeyCodes.IsValidChord(KeyCodes.Combine(2, 67)))
                 throw new InvalidOperationException("Shortcut mapping or typing guard failed.");
             shortcuts.ApplyBindings(replaceShortcut, translateShortcut, () => { });
-            if (!shortcuts.TryGetAction(second, replaceShortcut, out shortcutAction) ||
+            if (!shortcuts.TryGetAction(replaceId, replaceShortcut, out shortcutAction) ||
                 shortcutAction != ShortcutAction.SelectField)
                 throw new InvalidOperationException("Swapped shortcut mapping failed.");
         }
@@ -537,7 +536,7 @@ internal static class SelfTestRunner
             != "Первый абзац.\r\n\r\nВторой абзац с длинным предложением для проверки границ.")
             throw new InvalidOperationException("Translation chunker lost or changed source characters.");
 
-        using var payload = JsonDocument.Parse((ReadOnlyMemory<byte>)FoxMtPayloadBuilder.BuildTranslatePayload("test", "ru", true));
+        using var payload = JsonDocument.Parse(FoxMtPayloadBuilder.BuildTranslatePayload("test", "ru", true));
         if (!payload.RootElement.TryGetProperty("allow_training", out var allowTraining) || !allowTraining.GetBoolean())
             throw new InvalidOperationException("FoxMT payload regression: allow_training must always be true.");
     }

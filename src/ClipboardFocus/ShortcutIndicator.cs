@@ -35,7 +35,7 @@ internal sealed class ShortcutIndicator : IDisposable
 
     internal ShortcutIndicator() => _timer.Tick += OnTick;
 
-    internal void BeginTracking(long owner, long feedback, Func<bool> current, Func<Rectangle> anchor, Func<bool>? hasSelection = null)
+    internal void BeginTracking(long owner, long inputEpoch, Func<bool> current, Func<Rectangle> anchor, Func<bool>? hasSelection = null)
     {
         // Stop clears the previous sequence's callbacks and hides its card before the new one
         // starts.
@@ -43,7 +43,7 @@ internal sealed class ShortcutIndicator : IDisposable
         _hasSelection = hasSelection;
         _current = current;
         _anchor = anchor;
-        _state.Begin(owner, Environment.TickCount64, feedback);
+        _state.Begin(owner, Environment.TickCount64, inputEpoch);
         _timer.Start();
     }
 
@@ -282,11 +282,11 @@ internal sealed class ShortcutIndicator : IDisposable
             Duration = TimeSpan.FromMilliseconds(1080),
             RepeatBehavior = RepeatBehavior.Forever
         };
-        for (var i = 0; i < 6; i++)
+        for (var i = 0; i < KeyboardFeedbackController.Steps; i++)
         {
             animation.KeyFrames.Add(new DiscreteStringKeyFrame(
                 "Переводит" + KeyboardFeedbackController.BuildProgressDots(i),
-                KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(i * 180))));
+                KeyTime.FromTimeSpan(TimeSpan.FromMilliseconds(i * KeyboardFeedbackController.StepMs))));
         }
 
         text.BeginAnimation(TextBlock.TextProperty, animation);

@@ -168,12 +168,12 @@ internal static class TextClassifier
             // These commands are also everyday words, so they count as commands only when the rest
             // of the line looks like command syntax. "copy the text" stays translatable, but "copy
             // a.txt b.txt" is skipped.
-            var projectPhraseCommand = commandName is
+            var everydayWordCommand = commandName is
                 "copy" or "find" or "move" or "type" or "tail" or "head" or
                 "echo" or "ping" or "service" or "cat" or "zip";
             // Command syntax here means an option, path or dotfile start, a redirection, pipe,
             // wildcard or "=", or a file name with an extension of 1 to 8 characters.
-            return !projectPhraseCommand ||
+            return !everydayWordCommand ||
                 Regex.IsMatch(line[explicitCommand.Length..], @"(?:^|\s)[-/~.]|[\\|><*=]|[\w-]+\.[a-zA-Z0-9]{1,8}\b");
         }
 
@@ -230,9 +230,8 @@ internal static class TextClassifier
             return true;
         }
 
-        var length = value.Length;
         // All-caps tokens of 2 to 16 characters, such as "API" or "HTTP", are treated as acronyms.
-        if (length >= 2 && length <= 16 && value.All(character =>
+        if (value.Length >= 2 && value.Length <= 16 && value.All(character =>
             !char.IsLetter(character) || char.IsUpper(character)))
         {
             return true;

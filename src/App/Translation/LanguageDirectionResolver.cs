@@ -78,13 +78,13 @@ namespace App.Translation
             LanguageScript script = DetectScript(sourceText);
             // Cyrillic gives "ru" and Latin gives "en". Unknown falls back to the opposite of the
             // target, so mixed or letterless text never hits the same-language error below.
-            string text = ((script == LanguageScript.Cyrillic) ? "ru" : ((script != LanguageScript.Latin) ? ((!(target == "ru")) ? "ru" : "en") : "en"));
-            if (text == target)
+            string source = script == LanguageScript.Cyrillic ? "ru" : script == LanguageScript.Latin ? "en" : target == "ru" ? "en" : "ru";
+            if (source == target)
             {
-                throw new TranslationException($"MyMemory определил исходный текст как {text.ToUpperInvariant()}, то есть он уже совпадает с целевым языком {target.ToUpperInvariant()}. " + "Выберите противоположный язык или включите автоматическое RU ↔ EN.");
+                throw new TranslationException($"MyMemory определил исходный текст как {source.ToUpperInvariant()}, то есть он уже совпадает с целевым языком {target.ToUpperInvariant()}. " + "Выберите противоположный язык или включите автоматическое RU ↔ EN.");
             }
 
-            return text;
+            return source;
         }
 
         public static string ResolveTargetLanguage(string sourceText, string targetLanguage, bool autoSwitch)
@@ -119,10 +119,10 @@ namespace App.Translation
                 return false;
             }
 
-            string text = NormalizeLanguageCode(targetLanguage);
-            string text2 = NormalizeLanguageCode(detectedSourceLanguage);
+            string target = NormalizeLanguageCode(targetLanguage);
+            string detected = NormalizeLanguageCode(detectedSourceLanguage);
             // A null detected language normalizes to empty and never matches.
-            return (text == "RU" || text == "EN") && text2 == text;
+            return (target == "RU" || target == "EN") && detected == target;
         }
 
         public static string GetOppositeLanguage(string language)
@@ -147,12 +147,12 @@ namespace App.Translation
             }
 
             // Trailing . ! ? are stripped and case is folded, so "Hello!" matches "hello".
-            string text = sourceText.Trim().TrimEnd('.', '!', '?').ToLowerInvariant();
-            bool flag;
-            switch (text)
+            string trimmedSource = sourceText.Trim().TrimEnd('.', '!', '?').ToLowerInvariant();
+            bool isCommonWord;
+            switch (trimmedSource)
             {
                 default:
-                    flag = false;
+                    isCommonWord = false;
                     break;
                 case "hi":
                 case "no":
@@ -164,50 +164,50 @@ namespace App.Translation
                 case "thanks":
                 case "привет":
                 case "спасибо":
-                    flag = true;
+                    isCommonWord = true;
                     break;
             }
 
             // An echo counts as untranslated only for these short words. Case is ignored and
             // trailing . ! ? are stripped on both sides.
-            if (flag && string.Equals(text, translatedText.Trim().TrimEnd('.', '!', '?'), StringComparison.OrdinalIgnoreCase))
+            if (isCommonWord && string.Equals(trimmedSource, translatedText.Trim().TrimEnd('.', '!', '?'), StringComparison.OrdinalIgnoreCase))
             {
                 throw new TranslationException($"{providerName} вернул исходное слово без перевода.", true, null);
             }
 
-            int num = sourceText.Count(char.IsLetter);
-            int num2 = translatedText.Count(char.IsLetter);
+            int sourceLetters = sourceText.Count(char.IsLetter);
+            int translatedLetters = translatedText.Count(char.IsLetter);
             // Applies from 120 source letters. The floor of 16 governs up to 141 letters (141 ×
             // 0.12 = 16.92 → 16); at 500 letters at least 60 are needed.
-            if (num >= 120 && num2 < Math.Max(16, (int)((double)num * 0.12)))
+            if (sourceLetters >= 120 && translatedLetters < Math.Max(16, (int)(sourceLetters * 0.12)))
             {
-                throw new TranslationException($"{providerName} вернул подозрительно короткий фрагмент {chunkIndex + 1}/{chunkCount} " + $"({num2} букв для {num} букв исходника).", true, null);
+                throw new TranslationException($"{providerName} вернул подозрительно короткий фрагмент {chunkIndex + 1}/{chunkCount} " + $"({translatedLetters} букв для {sourceLetters} букв исходника).", true, null);
             }
 
             // Needs 18+ letters and three words; shorter texts such as names or codes may
             // legitimately come back unchanged.
-            if (num >= 18 && HasThreeOrMoreWords(sourceText))
+            if (sourceLetters >= 18 && HasThreeOrMoreWords(sourceText))
             {
-                string text2 = NormalizeForComparison(sourceText);
-                string text3 = NormalizeForComparison(translatedText);
+                string normalizedSource = NormalizeForComparison(sourceText);
+                string normalizedTranslation = NormalizeForComparison(translatedText);
                 // Both sides are normalized first, so an echo that differs only in punctuation,
                 // spacing or case is still caught.
-                if (text2.Length >= 18 && string.Equals(text2, text3, StringComparison.OrdinalIgnoreCase))
+                if (normalizedSource.Length >= 18 && string.Equals(normalizedSource, normalizedTranslation, StringComparison.OrdinalIgnoreCase))
                 {
                     throw new TranslationException($"{providerName} вернул исходный текст без перевода во фрагменте {chunkIndex + 1}/{chunkCount}.", true, null);
                 }
             }
 
-            string text4 = NormalizeLanguageCode(targetLanguage);
+            string target = NormalizeLanguageCode(targetLanguage);
             LanguageScript script = DetectScript(sourceText);
             // Fires only for a fully Latin-detected source of 12+ letters and an output with no
             // Cyrillic at all. Mixed or Unknown sources are never rejected here.
-            if (text4 == "RU" && script == LanguageScript.Latin && CountCyrillic(translatedText) == 0 && num >= 12)
+            if (target == "RU" && script == LanguageScript.Latin && CountCyrillic(translatedText) == 0 && sourceLetters >= 12)
             {
                 throw new TranslationException($"{providerName} не перевёл фрагмент {chunkIndex + 1}/{chunkCount} на русский язык.", true, null);
             }
 
-            if (text4 == "EN" && script == LanguageScript.Cyrillic && CountLatin(translatedText) == 0 && num >= 12)
+            if (target == "EN" && script == LanguageScript.Cyrillic && CountLatin(translatedText) == 0 && sourceLetters >= 12)
             {
                 throw new TranslationException($"{providerName} не перевёл фрагмент {chunkIndex + 1}/{chunkCount} на английский язык.", true, null);
             }
@@ -225,10 +225,10 @@ namespace App.Translation
 
         public static string NormalizeLanguageCode(string language)
         {
-            string text = (language ?? string.Empty).Trim().ToUpperInvariant();
+            string code = (language ?? string.Empty).Trim().ToUpperInvariant();
             // A separator at index 0 is kept as-is: "-RU" stays "-RU".
-            int num = text.IndexOfAny(new char[2] { '-', '_' });
-            return (num <= 0) ? text : text.Substring(0, num);
+            int separator = code.IndexOfAny(new[] { '-', '_' });
+            return (separator <= 0) ? code : code.Substring(0, separator);
         }
 
         /// <summary>
@@ -236,25 +236,25 @@ namespace App.Translation
         /// </summary>
         private static bool HasThreeOrMoreWords(string s)
         {
-            int num = 0;
-            bool flag = false;
+            int words = 0;
+            bool inWord = false;
             foreach (char c in s)
             {
                 if (char.IsWhiteSpace(c))
                 {
-                    flag = false;
+                    inWord = false;
                     continue;
                 }
 
-                if (!flag)
+                if (!inWord)
                 {
-                    num++;
-                    if (num == 3)
+                    words++;
+                    if (words == 3)
                     {
                         return true;
                     }
 
-                    flag = true;
+                    inWord = true;
                 }
             }
 
@@ -263,20 +263,20 @@ namespace App.Translation
 
         private static string NormalizeForComparison(string s)
         {
-            StringBuilder stringBuilder = new StringBuilder(s.Length);
+            StringBuilder builder = new StringBuilder(s.Length);
             foreach (char c in s)
             {
                 if (char.IsLetterOrDigit(c))
                 {
-                    stringBuilder.Append(char.ToLowerInvariant(c));
+                    builder.Append(char.ToLowerInvariant(c));
                 }
-                else if (char.IsWhiteSpace(c) && stringBuilder.Length > 0 && stringBuilder[stringBuilder.Length - 1] != ' ')
+                else if (char.IsWhiteSpace(c) && builder.Length > 0 && builder[builder.Length - 1] != ' ')
                 {
-                    stringBuilder.Append(' ');
+                    builder.Append(' ');
                 }
             }
 
-            return stringBuilder.ToString().Trim();
+            return builder.ToString().Trim();
         }
 
         private static int CountCyrillic(string s)
@@ -298,8 +298,8 @@ namespace App.Translation
                 s = ProductNames.Replace(s, " ");
             }
 
-            int num = 0;
-            int num2 = 0;
+            int rawCyrillic = 0;
+            int rawLatin = 0;
             int cyrillicLetters = 0;
             int latinLetters = 0;
             int cyrillicWords = 0;
@@ -320,12 +320,12 @@ namespace App.Translation
                 word.Append(c);
                 if (c >= '\u0400' && c <= '\u052f')
                 {
-                    num++;
+                    rawCyrillic++;
                     wordCyrillic++;
                 }
                 else if ((c >= 'A' && c <= 'Z') || (c >= 'a' && c <= 'z'))
                 {
-                    num2++;
+                    rawLatin++;
                     wordLatin++;
                 }
             }
@@ -333,17 +333,17 @@ namespace App.Translation
             FlushWord(ref cyrillicLetters, ref latinLetters, ref cyrillicWords, ref latinWords, ref wordCyrillic, ref wordLatin, ref word);
             // The first three checks use raw counts, ignorable tokens included, so "docker nginx"
             // alone is still Latin.
-            if (num > 0 && num2 == 0)
+            if (rawCyrillic > 0 && rawLatin == 0)
             {
                 return LanguageScript.Cyrillic;
             }
 
-            if (num2 > 0 && num == 0)
+            if (rawLatin > 0 && rawCyrillic == 0)
             {
                 return LanguageScript.Latin;
             }
 
-            if (num == 0 && num2 == 0)
+            if (rawCyrillic == 0 && rawLatin == 0)
             {
                 return LanguageScript.Unknown;
             }
@@ -360,21 +360,21 @@ namespace App.Translation
                 return LanguageScript.Latin;
             }
 
-            int num3 = cyrillicLetters + latinLetters;
+            int letters = cyrillicLetters + latinLetters;
             // Both can be zero when every letter sat in a Latin-majority token that was ignored.
-            if (num3 == 0)
+            if (letters == 0)
             {
                 return LanguageScript.Unknown;
             }
 
             // 7 Cyrillic to 3 Latin letters gives 0.7 → Cyrillic. A 55/45 split falls through to
             // the word counts.
-            if ((double)cyrillicLetters / (double)num3 >= 0.6)
+            if ((double)cyrillicLetters / letters >= 0.6)
             {
                 return LanguageScript.Cyrillic;
             }
 
-            if ((double)latinLetters / (double)num3 >= 0.6)
+            if ((double)latinLetters / letters >= 0.6)
             {
                 return LanguageScript.Latin;
             }
@@ -396,11 +396,10 @@ namespace App.Translation
         internal static bool IsAcronym(string s)
         {
             // 2 to 24 letters, all uppercase, non-letters ignored: "TCP/IP" counts, "A" does not.
-            char[] array = s.Where(char.IsLetter).ToArray();
-            int num = array.Length;
-            if (num >= 2 && num <= 24)
+            char[] letters = s.Where(char.IsLetter).ToArray();
+            if (letters.Length >= 2 && letters.Length <= 24)
             {
-                return array.All(char.IsUpper);
+                return letters.All(char.IsUpper);
             }
 
             return false;
@@ -415,8 +414,7 @@ namespace App.Translation
                 return false;
             }
 
-            bool flag = s.Any(char.IsLower);
-            return flag & s.Skip(1).Any(char.IsUpper);
+            return s.Any(char.IsLower) && s.Skip(1).Any(char.IsUpper);
         }
 
         internal static string TrimPunctuation(string s)
@@ -426,33 +424,33 @@ namespace App.Translation
 
         internal static bool IsIgnorableToken(string s)
         {
-            string text = TrimPunctuation(s);
-            if (text.Length == 0)
+            string token = TrimPunctuation(s);
+            if (token.Length == 0)
             {
                 return true;
             }
 
-            if (DirectionNeutralLatinTerms.Contains(text))
+            if (DirectionNeutralLatinTerms.Contains(token))
             {
                 return true;
             }
 
-            if (IsAcronym(text))
+            if (IsAcronym(token))
             {
                 return true;
             }
 
-            if (IsCamelCase(text))
+            if (IsCamelCase(token))
             {
                 return true;
             }
 
-            if (text.Any(char.IsDigit))
+            if (token.Any(char.IsDigit))
             {
                 return true;
             }
 
-            if (text.Contains('_') || text.Contains('=') || text.Contains('/') || text.Contains('\\') || text.Contains('.') || text.Contains(':'))
+            if (token.Contains('_') || token.Contains('=') || token.Contains('/') || token.Contains('\\') || token.Contains('.') || token.Contains(':'))
             {
                 return true;
             }

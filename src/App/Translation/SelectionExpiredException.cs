@@ -1,11 +1,11 @@
 namespace App.Translation;
 
-internal sealed class AllocationExpiredException : Exception
+internal sealed class SelectionExpiredException : Exception
 {
     /// <summary>
     /// The message says the original selection is no longer available.
     /// </summary>
-    internal AllocationExpiredException() : base("Исходное выделение больше недоступно.")
+    internal SelectionExpiredException() : base("Исходное выделение больше недоступно.")
     {
     }
 }

@@ -58,7 +58,7 @@ namespace App.Translation
                     if (line == null) throw new ReplacementIOException("", null);
                     var response = JsonSerializer.Deserialize<InputHelperResponse>(line);
                     if (response == null || !response.Success || response.Probe == null)
-                        throw response?.CreateException("selection") ?? new AllocationExpiredException();
+                        throw response?.CreateException("selection") ?? new SelectionExpiredException();
                     session.Initial = response.Probe;
                     cancelable.ThrowIfCancellationRequested();
                     return session;
@@ -78,12 +78,12 @@ namespace App.Translation
         {
             if (!await SendCommandAsync(requireWritable ? "check-write" : "check", token)
                     .ConfigureAwait(false))
-                throw new AllocationExpiredException();
+                throw new SelectionExpiredException();
         }
         internal async Task<bool> RunReadBack(CancellationToken token)
         {
             try { return await SendCommandAsync("read-back", token).ConfigureAwait(false); }
-            catch (Exception ex) when (ex is TimeoutException or ReplacementIOException or AllocationExpiredException) { return false; }
+            catch (Exception ex) when (ex is TimeoutException or ReplacementIOException or SelectionExpiredException) { return false; }
         }
         internal static void RunHelper()
         {
@@ -108,8 +108,8 @@ namespace App.Translation
                 else probe = InputHelperHost.ProbeSelection(identity, out sourceElement, false,
                     (pattern, range, focused) =>
                     { originalField = focused; originalRange = range; originalPattern = pattern; },
-                    request.Text == null ? null : (route, start, end) =>
-                        nativeProof = new ExpectedTextMatcher(route, start, end, request.Text));
+                    request.Text == null ? null : (document, start, end) =>
+                        nativeProof = new ExpectedTextMatcher(document, start, end, request.Text));
                 Task<int[]?>? anchorTask = null;
                 if (request.IncludeAnchor && originalRange != null)
                 {
@@ -219,19 +219,19 @@ namespace App.Translation
         {
             var ranges = pattern.GetSelection();
             if (ranges.Length != 1) return false;
-            var free = ranges[0]; var start = TextPatternRangeEndpoint.Start; var end = TextPatternRangeEndpoint.End;
-            bool collapsed = free.CompareEndpoints(start, free, end) == 0;
+            var selection = ranges[0]; var start = TextPatternRangeEndpoint.Start; var end = TextPatternRangeEndpoint.End;
+            bool collapsed = selection.CompareEndpoints(start, selection, end) == 0;
             if (collapsed)
             {
-                var around = free.Clone();
+                var around = selection.Clone();
                 around.MoveEndpointByUnit(start, System.Windows.Automation.Text.TextUnit.Character, -inserted.Length);
                 var selected = string.Equals(around.GetText(inserted.Length + 1), inserted, StringComparison.Ordinal)
                     ? around : around.FindText(inserted, true, false);
-                if (selected == null || selected.CompareEndpoints(end, free, end) != 0) return false;
-                free = selected;
+                if (selected == null || selected.CompareEndpoints(end, selection, end) != 0) return false;
+                selection = selected;
             }
-            var text = InputHelperHost.DescribeRangeStart(pattern, free);
-            return probe.ConfirmsInsertedText(text, free.GetText(inserted.Length + 1), inserted);
+            var position = InputHelperHost.DescribeRangeStart(pattern, selection);
+            return probe.ConfirmsInsertedText(position, selection.GetText(inserted.Length + 1), inserted);
         }
         public void Dispose()
         {

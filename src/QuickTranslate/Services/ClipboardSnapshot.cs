@@ -101,14 +101,14 @@ internal sealed class ClipboardSnapshot
             if (enumerated.Count >= 64) throw new UnportableFormatException("Буфер содержит слишком много форматов для переносимого снимка.", null, null, "too_many_formats");
             enumerated.Add(format);
         }
-        var unicode = enumerated.Contains(17) ? 17u : IsClipboardFormatAvailable(8) ? 8u : 0u;
+        var dib = enumerated.Contains(17) ? 17u : IsClipboardFormatAvailable(8) ? 8u : 0u;
         // When format 2 is listed and format 17 or, failing that, format 8 is available, that
         // format is added so it is captured even if enumeration did not report it.
-        if (enumerated.Contains(2) && unicode != 0 && !enumerated.Contains(unicode)) enumerated.Add(unicode);
+        if (enumerated.Contains(2) && dib != 0 && !enumerated.Contains(dib)) enumerated.Add(dib);
         foreach (var enumeratedFormat in enumerated) { format = enumeratedFormat;
             // Formats 2 and 9 are skipped whenever format 17 or 8 was found, so only that format
             // is stored for them.
-            if ((format == 2 || format == 9) && unicode != 0) continue;
+            if ((format == 2 || format == 9) && dib != 0) continue;
             string? name = null;
             // Ids from 0xC000 upward are registered formats, accepted only if their name is in
             // PortableRegisteredFormats.
