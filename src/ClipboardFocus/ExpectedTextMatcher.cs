@@ -4,19 +4,19 @@ using QuickTranslate.Services;
 using System;
 
 /// <summary>
-/// ExpectedTextMatcher retient le document attendu après le remplacement de la plage capturée.
+/// ExpectedTextMatcher holds the document expected after the captured range is replaced.
 /// </summary>
 internal sealed class ExpectedTextMatcher
 {
     private readonly string _expected;
 
     /// <summary>
-    /// Initialise le comparateur de texte attendu.
+    /// Creates the expected-text matcher.
     /// </summary>
-    /// <param name="originalDocument">Contenu complet de la plage capturée.</param>
-    /// <param name="start">Début du texte sélectionné.</param>
-    /// <param name="end">Fin exclusive du texte sélectionné.</param>
-    /// <param name="translation">Texte attendu après remplacement.</param>
+    /// <param name="originalDocument">Full content of the captured range.</param>
+    /// <param name="start">Start of the selected text.</param>
+    /// <param name="end">Exclusive end of the selected text.</param>
+    /// <param name="translation">Text expected after the replacement.</param>
     public ExpectedTextMatcher(string originalDocument, int start, int end, string translation)
     {
         // start and end index the raw document before normalization; for "ab\r\ncd" with start 0,
@@ -28,10 +28,10 @@ internal sealed class ExpectedTextMatcher
     }
 
     /// <summary>
-    /// Compare le document natif au document attendu.
+    /// Compares the native document with the expected one.
     /// </summary>
-    /// <param name="nativeDocument">Document natif à comparer.</param>
-    /// <returns><see langword="true" /> si les valeurs sont identiques; sinon, <see langword="false" />.</returns>
+    /// <param name="nativeDocument">Native document to compare.</param>
+    /// <returns><see langword="true" /> if the values are identical; otherwise, <see langword="false" />.</returns>
     internal bool Matches(string nativeDocument) =>
         string.Equals(
             _expected,

@@ -5,21 +5,21 @@ using System.Threading;
 using System.Threading.Tasks;
 
 /// <summary>
-/// FocusResolver classe le focus observé par rapport au champ texte original et attend brièvement qu'il se stabilise.
+/// FocusResolver classifies the observed focus against the original text field and waits briefly for it to settle.
 /// </summary>
 internal static class FocusResolver
 {
     /// <summary>
-    /// Détermine où se trouve le focus après la fermeture ou l'activation de la fenêtre contextuelle.
+    /// Finds where focus is after the popup closes or is activated.
     /// </summary>
-    /// <param name="target">Focus capturé sur le champ texte original.</param>
-    /// <param name="popup">Fenêtre contextuelle de l'application.</param>
-    /// <param name="ownPid">Identifiant du processus de l'application.</param>
-    /// <param name="capture">Capture le focus courant.</param>
-    /// <param name="isCurrent">Indique si l'opération est toujours d'actualité.</param>
-    /// <param name="activateFromPopup">Réactive la fenêtre d'origine depuis la fenêtre contextuelle.</param>
-    /// <param name="token">Demande d'annulation.</param>
-    /// <returns>Tâche produisant le résultat de focus.</returns>
+    /// <param name="target">Focus captured on the original text field.</param>
+    /// <param name="popup">The application's popup window.</param>
+    /// <param name="ownPid">The application's process id.</param>
+    /// <param name="capture">Captures the current focus.</param>
+    /// <param name="isCurrent">Tells whether the operation is still current.</param>
+    /// <param name="activateFromPopup">Reactivates the original window from the popup.</param>
+    /// <param name="token">Cancellation request.</param>
+    /// <returns>A task giving the focus result.</returns>
     internal static async Task<ReplacementFocusResult> ResolveAsync(
         FocusSnapshot target,
         nint popup,

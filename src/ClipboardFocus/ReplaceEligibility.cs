@@ -6,17 +6,17 @@ using System.Threading;
 using System.Threading.Tasks;
 
 /// <summary>
-/// ReplaceEligibility vérifie qu'une session de sélection peut encore recevoir le remplacement.
+/// ReplaceEligibility checks that a selection session can still take the replacement.
 /// </summary>
 internal static class ReplaceEligibility
 {
     /// <summary>
-    /// Exécute l'opération demandée.
+    /// Runs the check.
     /// </summary>
-    /// <param name="session">Session de sélection capturée.</param>
-    /// <param name="current">Référence permettant de vérifier si l'action ne doit plus être appliquée.</param>
-    /// <param name="token">Demande d'annulation.</param>
-    /// <returns>Tâche indiquant si le remplacement reste admissible.</returns>
+    /// <param name="session">Captured selection session.</param>
+    /// <param name="current">Tells whether the action should still be applied.</param>
+    /// <param name="token">Cancellation request.</param>
+    /// <returns>A task telling whether the replacement is still allowed.</returns>
     internal static async Task<bool> IsReplaceEligibleAsync(
         SelectionSession session,
         Func<bool> current,

@@ -5,17 +5,17 @@ using System.Collections.Generic;
 using System.Text;
 
 /// <summary>
-/// ReplacementFocusResult enregistre la preuve terminale de Confirmation observée par une exécution.
+/// ReplacementFocusResult records where focus ended up after a replacement, and whether that confirms the original field.
 /// </summary>
 internal readonly struct ReplacementFocusResult : IEquatable<ReplacementFocusResult>
 {
     /// <summary>
-    /// Initialise le résultat de focus.
+    /// Creates the focus result.
     /// </summary>
-    /// <param name="initial">Classification initiale.</param>
-    /// <param name="final">Classification finale.</param>
-    /// <param name="observed">Focus observé en dernier.</param>
-    /// <param name="requestedActivation">Indique si une activation a été demandée.</param>
+    /// <param name="initial">Initial classification.</param>
+    /// <param name="final">Final classification.</param>
+    /// <param name="observed">Focus observed last.</param>
+    /// <param name="requestedActivation">Whether an activation was requested.</param>
     public ReplacementFocusResult(
         FocusState initial,
         FocusState final,
@@ -29,34 +29,34 @@ internal readonly struct ReplacementFocusResult : IEquatable<ReplacementFocusRes
     }
 
     /// <summary>
-    /// Érit Initial.
+    /// Initial focus classification.
     /// </summary>
     public FocusState Initial { get; init; }
 
     /// <summary>
-    /// Érit Final.
+    /// Final focus classification.
     /// </summary>
     public FocusState Final { get; init; }
 
     /// <summary>
-    /// Érit Observed.
+    /// Focus observed last.
     /// </summary>
     public FocusSnapshot Observed { get; init; }
 
     /// <summary>
-    /// Érit RequestedActivation.
+    /// Whether an activation was requested.
     /// </summary>
     public bool RequestedActivation { get; init; }
 
     /// <summary>
-    /// Indique que le focus final pointe le champ texte original.
+    /// Tells that the final focus is on the original text field.
     /// </summary>
     public bool Confirmed => Final == FocusState.OriginalField;
 
     /// <summary>
-    /// Produit une représentation stable de l'évidence.
+    /// Gives a stable description of the result.
     /// </summary>
-    /// <returns>Description canonique des champs.</returns>
+    /// <returns>Canonical description of the fields.</returns>
     public override string ToString()
     {
         // The output mirrors the record-style format "ReplacementFocusResult { Initial = …, … }",
@@ -93,23 +93,23 @@ internal readonly struct ReplacementFocusResult : IEquatable<ReplacementFocusRes
     }
 
     /// <summary>
-    /// Compare les valeurs de Finalité.
+    /// Compares two results.
     /// </summary>
-    /// <param name="left">Première valeur.</param>
-    /// <param name="right">Deuxième valeur.</param>
-    /// <returns><see langword="true" /> si les valeurs diffèrent; sinon, <see langword="false" />.</returns>
+    /// <param name="left">First value.</param>
+    /// <param name="right">Second value.</param>
+    /// <returns><see langword="true" /> if the values differ; otherwise, <see langword="false" />.</returns>
     public static bool operator !=(ReplacementFocusResult left, ReplacementFocusResult right) => !(left == right);
     /// <summary>
-    /// Compare les valeurs de Finalité.
+    /// Compares two results.
     /// </summary>
-    /// <param name="left">Première valeur.</param>
-    /// <param name="right">Deuxième valeur.</param>
-    /// <returns><see langword="true" /> si les valeurs sont identiques; sinon, <see langword="false" />.</returns>
+    /// <param name="left">First value.</param>
+    /// <param name="right">Second value.</param>
+    /// <returns><see langword="true" /> if the values are identical; otherwise, <see langword="false" />.</returns>
     public static bool operator ==(ReplacementFocusResult left, ReplacementFocusResult right) => left.Equals(right);
     /// <summary>
-    /// Produit le code de distribution de Finalité.
+    /// Gives the hash code of the result.
     /// </summary>
-    /// <returns>Code de distribution calculé à partir des champs de la valeur.</returns>
+    /// <returns>Hash code computed from the value's fields.</returns>
     public override int GetHashCode()
     {
         // Confirmed is left out of the hash because it follows from Final; equal values therefore
@@ -124,16 +124,16 @@ internal readonly struct ReplacementFocusResult : IEquatable<ReplacementFocusRes
     }
 
     /// <summary>
-    /// Vérifie si la valeur de Finalité est égale à un autre objet.
+    /// Tells whether the result equals another object.
     /// </summary>
-    /// <param name="obj">Objet à comparer.</param>
-    /// <returns><see langword="true" /> si les valeurs sont identiques; sinon, <see langword="false" />.</returns>
+    /// <param name="obj">Object to compare.</param>
+    /// <returns><see langword="true" /> if the values are identical; otherwise, <see langword="false" />.</returns>
     public override bool Equals(object obj) => obj is ReplacementFocusResult other && Equals(other);
     /// <summary>
-    /// Compare les valeurs de Finalité.
+    /// Compares two results.
     /// </summary>
-    /// <param name="other">Valeur à comparer.</param>
-    /// <returns><see langword="true" /> si les valeurs sont identiques; sinon, <see langword="false" />.</returns>
+    /// <param name="other">Value to compare.</param>
+    /// <returns><see langword="true" /> if the values are identical; otherwise, <see langword="false" />.</returns>
     public bool Equals(ReplacementFocusResult other) =>
         EqualityComparer<FocusState>.Default.Equals(Initial, other.Initial) &&
         EqualityComparer<FocusState>.Default.Equals(Final, other.Final) &&
@@ -141,12 +141,12 @@ internal readonly struct ReplacementFocusResult : IEquatable<ReplacementFocusRes
         EqualityComparer<bool>.Default.Equals(RequestedActivation, other.RequestedActivation);
 
     /// <summary>
-    /// Décompose Finalité en ses composants.
+    /// Splits the result into its components.
     /// </summary>
-    /// <param name="Initial">Composant Initial.</param>
-    /// <param name="Final">Composant Final.</param>
-    /// <param name="Observed">Composant Observed.</param>
-    /// <param name="RequestedActivation">Composant RequestedActivation.</param>
+    /// <param name="Initial">Initial component.</param>
+    /// <param name="Final">Final component.</param>
+    /// <param name="Observed">Observed component.</param>
+    /// <param name="RequestedActivation">RequestedActivation component.</param>
     public void Deconstruct(
         out FocusState Initial,
         out FocusState Final,

@@ -4,15 +4,15 @@ using System;
 using System.IO;
 
 /// <summary>
-/// ReplacementIOException signale qu'une protection locale a refusé ou rendu indéterminable une écriture.
+/// ReplacementIOException reports that a local safeguard refused a write or left its outcome unknown.
 /// </summary>
 internal sealed class ReplacementIOException : IOException
 {
     /// <summary>
-    /// Initialise l'exception de remplacement.
+    /// Creates the replacement exception.
     /// </summary>
-    /// <param name="message">Message à associer à l'exception.</param>
-    /// <param name="inner">Exception d'origine à publier par `InnerException`.</param>
+    /// <param name="message">Message of the exception.</param>
+    /// <param name="inner">Original exception, exposed as `InnerException`.</param>
     public ReplacementIOException(string message, Exception inner = null)
         : base(message, inner)
     {

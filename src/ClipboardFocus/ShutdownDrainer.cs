@@ -4,7 +4,7 @@ using System;
 using System.Threading.Tasks;
 
 /// <summary>
-/// ShutdownDrainer vide une seule fois les travaux en cours à l'arrêt, dans une limite de temps.
+/// ShutdownDrainer drains the running work once at shutdown, within a time limit.
 /// </summary>
 internal sealed class ShutdownDrainer
 {
@@ -14,10 +14,10 @@ internal sealed class ShutdownDrainer
     private readonly object _sync = new object();
 
     /// <summary>
-    /// Initialise le vidage d'arrêt.
+    /// Creates the shutdown drainer.
     /// </summary>
-    /// <param name="timeout">Délai maximal d'attente.</param>
-    /// <param name="log">Journal facultatif.</param>
+    /// <param name="timeout">Longest wait.</param>
+    /// <param name="log">Optional log.</param>
     public ShutdownDrainer(TimeSpan timeout, Action<string> log = null)
     {
         if (timeout <= TimeSpan.Zero)
@@ -30,12 +30,12 @@ internal sealed class ShutdownDrainer
     }
 
     /// <summary>
-    /// Lance le vidage, ou rend celui déjà lancé.
+    /// Starts the drain, or returns the one already started.
     /// </summary>
-    /// <param name="prepare">Préparation synchrone.</param>
-    /// <param name="drain">Travail à vider.</param>
-    /// <param name="releaseInput">Libération facultative des entrées.</param>
-    /// <returns>Tâche achevée quand le vidage est terminé ou abandonné.</returns>
+    /// <param name="prepare">Synchronous preparation.</param>
+    /// <param name="drain">Work to drain.</param>
+    /// <param name="releaseInput">Optional release of input.</param>
+    /// <returns>A task that completes when the drain has finished or given up.</returns>
     public Task Drain(Action prepare, Func<Task> drain, Action releaseInput = null)
     {
         TaskCompletionSource completion;

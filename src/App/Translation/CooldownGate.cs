@@ -4,7 +4,7 @@ using System.Net.Http.Headers;
 namespace App.Translation;
 
 /// <summary>
-/// После ответа 429 сервис обязан выдержать требуемое ожидание.
+/// After a 429 reply the service must wait out the requested delay.
 /// </summary>
 internal sealed class CooldownGate
 {

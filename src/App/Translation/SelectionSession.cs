@@ -162,8 +162,8 @@ namespace App.Translation
                         TextPatternRange? liveRange = null;
                         var current = InputHelperHost.ProbeSelection(identity, out var currentElement, true,
                             (_, range, __) => liveRange = range, null);
-                        // Для вставки каждый ручной контент должен подтвердить свой активный нативный
-                        // маршрут: старые статические веб-диапазоны здесь слишком слабые.
+                        // Before a write, the live selection must confirm the original range: a stale
+                        // static web range is too weak a proof here.
                         identityStillValid = (command != "check-write" || (probe.CanReplace && current.CanReplace)) &&
                             probe.Text is { Length: > 0 } expected &&
                             SelectionProbe.SelectionMatches(expected, probe.RuntimeId, current) &&

@@ -3,62 +3,62 @@ namespace QuickTranslate.Services;
 using System;
 
 /// <summary>
-/// SelectionProbe décrit la sélection lue dans le champ texte natif.
+/// SelectionProbe describes the selection read from the native text field.
 /// </summary>
 internal sealed class SelectionProbe
 {
     /// <summary>
-    /// Indique que la sélection a été confirmée.
+    /// Tells that the selection was confirmed.
     /// </summary>
     public bool Confirmed { get; set; }
 
     /// <summary>
-    /// Indique un champ de mot de passe.
+    /// Marks a password field.
     /// </summary>
     public bool Password { get; set; }
 
     /// <summary>
-    /// Indique que la réponse native est définitive.
+    /// Tells that the native answer is final.
     /// </summary>
     internal bool IsNativeAnswerFinal => Password || Confirmed && Text != null;
 
     /// <summary>
-    /// Indique si le champ est en lecture seule, lorsque c'est connu.
+    /// Whether the field is read-only, when known.
     /// </summary>
     public bool? IsReadOnly { get; set; }
 
     /// <summary>
-    /// Position d'ancrage à l'écran.
+    /// Anchor position on screen.
     /// </summary>
     public int[] ScreenAnchor { get; set; }
 
     /// <summary>
-    /// Indique que la position de la plage est connue.
+    /// Tells that the range position is known.
     /// </summary>
     public bool RangePositionKnown { get; set; }
 
     /// <summary>
-    /// Indique que la sélection peut être remplacée.
+    /// Tells that the selection can be replaced.
     /// </summary>
     internal bool CanReplace => Confirmed && !Password && IsReadOnly == false && RangePositionKnown;
 
     /// <summary>
-    /// Identifiant d'exécution de l'élément.
+    /// Runtime id of the element.
     /// </summary>
     public string RuntimeId { get; set; }
 
     /// <summary>
-    /// Texte sélectionné.
+    /// Selected text.
     /// </summary>
     public string Text { get; set; }
 
     /// <summary>
-    /// Vérifie que le texte inséré a été relu à la position attendue.
+    /// Checks that the inserted text was read back at the expected position.
     /// </summary>
-    /// <param name="position">Suffixe de position attendu.</param>
-    /// <param name="observed">Texte relu.</param>
-    /// <param name="expected">Texte attendu.</param>
-    /// <returns><see langword="true" /> si l'insertion est confirmée; sinon, <see langword="false" />.</returns>
+    /// <param name="position">Expected position suffix.</param>
+    /// <param name="observed">Text read back.</param>
+    /// <param name="expected">Expected text.</param>
+    /// <returns><see langword="true" /> if the insertion is confirmed; otherwise, <see langword="false" />.</returns>
     internal bool ConfirmsInsertedText(string position, string observed, string expected) =>
         CanReplace &&
         !string.IsNullOrEmpty(position) &&
@@ -66,12 +66,12 @@ internal sealed class SelectionProbe
         string.Equals(observed, expected, StringComparison.Ordinal);
 
     /// <summary>
-    /// Vérifie qu'une sonde correspond au texte et à l'identité attendus.
+    /// Checks that a probe matches the expected text and identity.
     /// </summary>
-    /// <param name="expectedText">Texte attendu.</param>
-    /// <param name="expectedIdentity">Identité attendue.</param>
-    /// <param name="probe">Sonde à vérifier.</param>
-    /// <returns><see langword="true" /> si la sonde correspond; sinon, <see langword="false" />.</returns>
+    /// <param name="expectedText">Expected text.</param>
+    /// <param name="expectedIdentity">Expected identity.</param>
+    /// <param name="probe">Probe to check.</param>
+    /// <returns><see langword="true" /> if the probe matches; otherwise, <see langword="false" />.</returns>
     internal static bool SelectionMatches(string expectedText, string expectedIdentity, SelectionProbe probe) =>
         !string.IsNullOrEmpty(expectedIdentity) &&
         probe != null &&
@@ -82,11 +82,11 @@ internal sealed class SelectionProbe
         string.Equals(NormalizeLines(expectedText), NormalizeLines(probe.Text), StringComparison.Ordinal);
 
     /// <summary>
-    /// Rend un texte dont la longueur correspond aux positions natives du document.
+    /// Gives a text whose length matches the document's native positions.
     /// </summary>
-    /// <param name="text">Texte lu.</param>
-    /// <param name="documentLength">Longueur native du document.</param>
-    /// <returns>Texte aligné, ou <see langword="null" /> si aucun alignement n'est possible.</returns>
+    /// <param name="text">Text read.</param>
+    /// <param name="documentLength">Native length of the document.</param>
+    /// <returns>Aligned text, or <see langword="null" /> when no alignment is possible.</returns>
     internal static string TextForNativeOffsets(string text, int documentLength)
     {
         // Native offsets may count CRLF as a single character: "a\r\nb" (4) fits a document length
@@ -108,10 +108,10 @@ internal sealed class SelectionProbe
     }
 
     /// <summary>
-    /// Ramène toutes les fins de ligne à <c>\n</c>.
+    /// Turns every line ending into <c>\n</c>.
     /// </summary>
-    /// <param name="text">Texte à normaliser.</param>
-    /// <returns>Texte normalisé.</returns>
+    /// <param name="text">Text to normalize.</param>
+    /// <returns>Normalized text.</returns>
     internal static string NormalizeLines(string text) =>
         text.Replace("\r\n", "\n", StringComparison.Ordinal).Replace('\r', '\n');
 }
