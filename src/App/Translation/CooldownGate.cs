@@ -78,8 +78,7 @@ internal sealed class CooldownGate
             var now = _clock.GetTimestamp();
             // A terminal pause that is still running wins over a temporary one, so the error
             // thrown does not allow fallback.
-            var terminalRemaining = RemainingAt(_terminal, now);
-            var terminal = terminalRemaining > TimeSpan.Zero;
+            var terminal = RemainingAt(_terminal, now) > TimeSpan.Zero;
             var active = terminal ? _terminal : _temporary;
             var remaining = RemainingAt(active, now);
             if (remaining <= TimeSpan.Zero)
